@@ -13,8 +13,8 @@ public class PassiveTests : IDisposable
 
     static PassiveTests()
     {
-        // Keeps Mono's LocalMachine registry away from the machine's own.
-        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "uploadstatus-registry-" + Guid.NewGuid().ToString("N")));
+        // Keeps Mono's LocalMachine registry away from the machine's own, in one folder that each run reuses.
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "uploadstatus-tests-registry"));
     }
 
     public PassiveTests()
