@@ -42,6 +42,7 @@ namespace UploadStatus
             if (proKey != null)
             {
                 fileFullPath = proKey.GetValue("ProxyInstallPath", "").ToString();
+                proKey.Close();
             }
             else
             {
@@ -50,6 +51,7 @@ namespace UploadStatus
                 if (proKey != null)
                 {
                     fileFullPath = proKey.GetValue("ProxyInstallPath", "").ToString();
+                    proKey.Close();
                 }
             }
 
@@ -114,6 +116,7 @@ namespace UploadStatus
             if (proKey != null)
             {
                 fileFullPath = proKey.GetValue("ProxyInstallPath", "").ToString();
+                proKey.Close();
             }
             else
             {
@@ -122,6 +125,7 @@ namespace UploadStatus
                 if (proKey != null)
                 {
                     fileFullPath = proKey.GetValue("ProxyInstallPath", "").ToString();
+                    proKey.Close();
                 }
             }
 
@@ -304,6 +308,7 @@ namespace UploadStatus
             if (proKey != null)
             {
                 fileName = proKey.GetValue("ProxyInstallPath", "").ToString();
+                proKey.Close();
             }
             else
             {
@@ -312,6 +317,7 @@ namespace UploadStatus
                 if (proKey != null)
                 {
                     fileName = proKey.GetValue("ProxyInstallPath", "").ToString();
+                    proKey.Close();
                 }
             }
 
@@ -338,10 +344,12 @@ namespace UploadStatus
 
                     // Appends using the system ANSI code page, not UTF-8, so non-ASCII names are
                     // written in that encoding.
-                    StreamWriter sws = new StreamWriter(fileName, true, Encoding.Default);
-                    sws.Write(fileContent);
-                    sws.Flush();
-                    sws.Close();
+                    using (StreamWriter sws = new StreamWriter(fileName, true, Encoding.Default))
+                    {
+                        sws.Write(fileContent);
+                        sws.Flush();
+                        sws.Close();
+                    }
                 }
                 catch (IOException ex)
                 {
