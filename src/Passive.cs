@@ -77,8 +77,11 @@ namespace UploadStatus
             url += "&softwarename=";
             url += Uri.EscapeDataString(strName ?? "");
 
-            WebClient wc = new WebClient();
-            byte[] strdata = wc.DownloadData(url);
+            byte[] strdata;
+            using (WebClient wc = new WebClient())
+            {
+                strdata = wc.DownloadData(url);
+            }
 
             string xmlstr = System.Text.Encoding.UTF8.GetString(strdata);
 
@@ -155,8 +158,11 @@ namespace UploadStatus
                url += Uri.EscapeDataString(softWareName ?? "");
             }
 
-            WebClient wc = new WebClient();
-            byte[] strdata = wc.DownloadData(url);
+            byte[] strdata;
+            using (WebClient wc = new WebClient())
+            {
+                strdata = wc.DownloadData(url);
+            }
 
             string xmlstr = System.Text.Encoding.UTF8.GetString(strdata);
 
