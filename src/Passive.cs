@@ -77,11 +77,8 @@ namespace UploadStatus
             url += "&softwarename=";
             url += Uri.EscapeDataString(strName ?? "");
 
-            byte[] strdata;
-            using (WebClient wc = new WebClient())
-            {
-                strdata = wc.DownloadData(url);
-            }
+            WebClient wc = new WebClient();
+            byte[] strdata = wc.DownloadData(url);
 
             string xmlstr = System.Text.Encoding.UTF8.GetString(strdata);
 
@@ -158,11 +155,8 @@ namespace UploadStatus
                url += Uri.EscapeDataString(softWareName ?? "");
             }
 
-            byte[] strdata;
-            using (WebClient wc = new WebClient())
-            {
-                strdata = wc.DownloadData(url);
-            }
+            WebClient wc = new WebClient();
+            byte[] strdata = wc.DownloadData(url);
 
             string xmlstr = System.Text.Encoding.UTF8.GetString(strdata);
 
